@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using ClickForge.Core;
 using ClickForge.Models;
 using ClickForge.Services;
@@ -141,6 +141,7 @@ namespace ClickForge
             };
             menu.Items.Add(exitItem);
             _trayIcon.ContextMenu = menu;
+            _trayIcon.ForceCreate(false);
 
             AppLogger.Info("ClickForge started");
             ShowMainWindow();

@@ -1,0 +1,8 @@
+namespace ClickForge.Services;
+
+public enum AppTheme
+{
+    System,
+    Light,
+    Dark
+}
