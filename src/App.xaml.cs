@@ -140,6 +140,11 @@ namespace ClickForge
                 System.Windows.Application.Current.Shutdown();
             };
             menu.Items.Add(exitItem);
+            menu.Opened += (s, ev) =>
+            {
+                RefreshProfileMenu(menu);
+                toggleItem.Header = _mouseHook.IsRunning ? "Stop Monitor" : "Start Monitor";
+            };
             _trayIcon.ContextMenu = menu;
             _trayIcon.ForceCreate(false);
 
