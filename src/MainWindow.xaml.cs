@@ -38,9 +38,9 @@ namespace ClickForge
 
         private void Mapping_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The binding has already set the new value; a row being filled in has nothing removed.
-            if (e.RemovedItems.Count > 0)
-                _viewModel.UpdateMapping(MappingOf(sender));
+            // The binding has already set the new value; a row being filled in or taken down is no edit.
+            if (e.RemovedItems.Count > 0 && e.AddedItems.Count > 0 && sender is FrameworkElement { DataContext: ButtonMapping mapping })
+                _viewModel.UpdateMapping(mapping);
         }
 
         private void ShortcutBox_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -72,8 +72,8 @@ namespace ClickForge
 
         private void AppPath_LostFocus(object sender, RoutedEventArgs e)
         {
-            var mapping = MappingOf(sender);
-            var path = ((TextBox)sender).Text.Trim();
+            if (sender is not TextBox { DataContext: ButtonMapping mapping } box) return;
+            var path = box.Text.Trim();
             if (path == mapping.AppPath) return;
             mapping.AppPath = path;
             _viewModel.UpdateMapping(mapping);
