@@ -7,7 +7,7 @@ public static class AppLogger
 {
     private static readonly object Gate = new();
 
-    public static string LogFile { get; } = Path.Combine(
+    private static readonly string LogFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClickForge", "clickforge.log");
 
     public static void Info(string message) => Write("INFO", message);

@@ -12,7 +12,7 @@ public sealed class MicMuteNotifier : StateNotifier
     protected override bool? ReadState()
     {
         _enumerator ??= new MMDeviceEnumerator();
-        if (!_enumerator.TryGetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications, out var device))
+        if (!_enumerator.TryGetDefaultAudioEndpoint(DataFlow.Capture, Role.Console, out var device))
             return null;
         using (device)
             return device.AudioEndpointVolume.Mute;

@@ -152,6 +152,6 @@ public class HookAndMapperTests : TestFolders
             new MouseEvent(MouseEventType.Wheel, -101, 0, -120),
             new MouseEvent(MouseEventType.HorizontalWheel, -1, 120, 0)
         }, reported);
-        Assert.Contains("Mouse event: MouseEvent { Type = Wheel, ButtonNumber = -101", File.ReadAllText(AppLogger.LogFile));
+        Assert.Contains("Mouse event: MouseEvent { Type = Wheel, ButtonNumber = -101", File.ReadAllText(Path.Combine(AppDir, "clickforge.log")));
     }
 }

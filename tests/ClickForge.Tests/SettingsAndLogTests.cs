@@ -32,7 +32,6 @@ public class SettingsAndLogTests : TestFolders
     public void ProfileChangesAreLoggedUnderTheAppFolder()
     {
         new ProfileManager().CreateProfile("Logged");
-        Assert.Equal(Path.Combine(AppDir, "clickforge.log"), AppLogger.LogFile);
-        Assert.Contains("Profile created: 'Logged'", File.ReadAllText(AppLogger.LogFile));
+        Assert.Contains("Profile created: 'Logged'", File.ReadAllText(Path.Combine(AppDir, "clickforge.log")));
     }
 }
