@@ -116,7 +116,7 @@ public sealed class ProfileManager : INotifyPropertyChanged
         _profiles.RemoveAt(idx);
 
         if (_activeProfileID == profile.Id)
-            _activeProfileID = _profiles.FirstOrDefault()?.Id;
+            ActiveProfileID = _profiles.FirstOrDefault()?.Id;
 
         Save();
         OnPropertyChanged(nameof(Profiles));
@@ -273,7 +273,7 @@ public sealed class ProfileManager : INotifyPropertyChanged
             if (File.Exists(_profilesFile))
             {
                 var json = File.ReadAllText(_profilesFile);
-                var doc  = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
 
                 if (doc.RootElement.TryGetProperty("profiles", out var prof))
                 {
@@ -298,6 +298,8 @@ public sealed class ProfileManager : INotifyPropertyChanged
         catch (Exception ex)
         {
             AppLogger.Error($"Failed to load profiles: {ex.Message}");
+            // Keep the unreadable file aside, as the default profile is saved over it below
+            if (ex is JsonException) File.Copy(_profilesFile, _profilesFile + ".damaged", true);
         }
 
         // Ensure we always have at least one profile

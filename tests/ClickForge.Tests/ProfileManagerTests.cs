@@ -38,8 +38,11 @@ public class ProfileManagerTests : TestFolders
         manager.Rename(copy.Id, "   ");
         Assert.Equal("Work", manager.Profiles[1].Name);
 
+        var changed = new List<string?>();
+        manager.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         manager.Delete(original);
         Assert.Equal(copy.Id, manager.ActiveProfileID);
+        Assert.Contains(nameof(ProfileManager.ActiveProfile), changed);
         manager.Delete(copy.Id);
         Assert.Single(manager.Profiles);
     }
@@ -55,6 +58,17 @@ public class ProfileManagerTests : TestFolders
         var manager = new ProfileManager();
         Assert.Equal(2, manager.Profiles.Select(p => p.Id).Distinct().Count());
         Assert.Equal(profile.Id, manager.ActiveProfileID);
+    }
+
+    [Fact]
+    public void LoadKeepsAnUnreadableProfilesFile()
+    {
+        Directory.CreateDirectory(AppDir);
+        File.WriteAllText(Path.Combine(AppDir, "profiles.json"), "{ \"profiles\": [ {");
+
+        var manager = new ProfileManager();
+        Assert.Equal("Default", manager.ActiveProfile.Name);
+        Assert.Equal("{ \"profiles\": [ {", File.ReadAllText(Path.Combine(AppDir, "profiles.json.damaged")));
     }
 
     [Fact]
