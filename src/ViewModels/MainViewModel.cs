@@ -316,6 +316,15 @@ namespace ClickForge.ViewModels
                         HorizontalScrollEnabled = settings.HorizontalScrollEnabled;
                         SwapScrollDirection = settings.SwapScrollDirection;
                         MouseSpeed = settings.MouseSpeed;
+                        AdvancedMouseSpeedEnabled = settings.AdvancedMouseSpeedEnabled;
+                        MouseAcceleration = settings.MouseAcceleration;
+                        ThemeSelection = settings.GeneralTheme;
+                        SelectedLanguage = LocalizationService.NormalizeLanguage(settings.GeneralLanguage);
+                        DebugMode = settings.DebugMode;
+                        NotifyLowBattery = settings.NotifyLowBattery;
+                        NotifyCapsLock = settings.NotifyCapsLock;
+                        NotifyNumLock = settings.NotifyNumLock;
+                        NotifyMicMute = settings.NotifyMicMuteUnmute;
                     }
                     RefreshProfiles();
                     System.Windows.MessageBox.Show($"Imported {result?.ProfileCount ?? 0} profiles.", "Import Complete");
