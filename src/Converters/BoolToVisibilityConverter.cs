@@ -23,7 +23,8 @@ public class BoolToVisibilityConverter : IValueConverter
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        return value is Visibility v && v == Visibility.Visible;
+        var visible = value is Visibility v && v == Visibility.Visible;
+        return parameter as string is "Invert" ? !visible : visible;
     }
 }
 
