@@ -266,7 +266,7 @@ public sealed class ProfileManager : INotifyPropertyChanged
 
     public void Load()
     {
-        var needsCreate = false;
+        var needsSave = false;
 
         try
         {
@@ -281,7 +281,7 @@ public sealed class ProfileManager : INotifyPropertyChanged
                     if (loaded is { Count: > 0 })
                     {
                         _profiles = loaded.Select(NormalizeProfile).ToList();
-                        if (EnsureUniqueProfileIds(_profiles)) needsCreate = true;
+                        if (EnsureUniqueProfileIds(_profiles)) needsSave = true;
                     }
                 }
 
@@ -306,20 +306,20 @@ public sealed class ProfileManager : INotifyPropertyChanged
         if (_profiles.Count == 0)
         {
             _profiles = new List<TrackballProfile> { TrackballProfile.DefaultProfile };
-            needsCreate = true;
+            needsSave = true;
         }
 
         // Ensure active profile exists
         if (_activeProfileID == null || !_profiles.Any(p => p.Id == _activeProfileID))
         {
             _activeProfileID = _profiles.First().Id;
-            needsCreate = true;
+            needsSave = true;
         }
 
-        if (needsCreate)
+        if (needsSave)
             Save();
 
-        AppLogger.Info($"Profiles loaded: {_profiles.Count}. Active: \'{ActiveProfile.Name}\'");
+        AppLogger.Info($"Profiles loaded: {_profiles.Count}. Active: '{ActiveProfile.Name}'");
     }
 
     // ── Export / Import ─────────────────────────────────────────────────
