@@ -12,8 +12,7 @@ public class BoolToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var param = parameter as string;
-        var invert = param is "Invert";
+        var invert = parameter is "Invert";
         var boolVal = value is bool b && b;
 
         if (invert) boolVal = !boolVal;
@@ -24,7 +23,7 @@ public class BoolToVisibilityConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         var visible = value is Visibility v && v == Visibility.Visible;
-        return parameter as string is "Invert" ? !visible : visible;
+        return parameter is "Invert" ? !visible : visible;
     }
 }
 
